@@ -165,6 +165,7 @@ namespace CasPrepared
         public static ConfigEntry<int> RepeatBudget;
         public static ConfigEntry<bool> HudIconEnabled;
         public static ConfigEntry<HudCorner> HudIconCorner;
+        public static ConfigEntry<bool> CheckForUpdates;
         /// <summary>
         /// Host settings and the client-side key are kept in separate sections.
         /// </summary>
@@ -298,6 +299,7 @@ namespace CasPrepared
                 true,
                 "Show a pulsing icon with the menu key while a purchase is available and the menu is closed.");
             HudIconCorner = cfg.Bind("Hud", "IconCorner", HudCorner.TopRight, "Screen corner of that icon.");
+            CheckForUpdates = cfg.Bind("Updates", "CheckForUpdates", true, "Look for a newer release a few seconds after the game starts.");
         }
 
         /// <summary>

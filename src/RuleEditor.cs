@@ -229,7 +229,7 @@ namespace CasPrepared
                 PixelSkin.TabActive.Draw(body, false, false, false, false);
             // Unlisted entries show Add even though they are also flagged Hidden; otherwise the
             // icon shows a closed eye for Hidden and an open eye for shown.
-            var eyeIcon = entry.NotListed ? PixelIcons.Icon.Add : entry.Hidden ? PixelIcons.Icon.EyeClosed : PixelIcons.Icon.Eye;
+            var eyeIcon = entry.NotListed ? PixelIcons.Icon.Plus : entry.Hidden ? PixelIcons.Icon.EyeOff : PixelIcons.Icon.Eye;
             if (GUI.Button(eyeRect, GUIContent.none, PixelSkin.SmallButton))
             {
                 // Unlisted entries are added to the list; listed ones flip their hidden flag.
