@@ -237,7 +237,7 @@ namespace BepInEx.Configuration
                 entry.SetSerializedValue(text);
                 SaveOnConfigSet = save;
             }
-            Save();
+            if (SaveOnConfigSet) Save();
             return entry;
         }
 

@@ -112,8 +112,8 @@ public static class Utils
     /// <summary>Spawns the prefab at path (or the item of that id) under parent.</summary>
     public static GameObject Create(string path, Transform parent)
     {
-        var prefab = Resources.Load(path) as GameObject;
-        var go = prefab != null ? UnityEngine.Object.Instantiate(prefab, parent) : Create(path, parent.position, 0f);
+        if (Resources.Load(path) is GameObject prefab) return UnityEngine.Object.Instantiate(prefab, parent);
+        var go = Create(path, parent.position, 0f);
         go?.transform.SetParent(parent);
         return go;
     }

@@ -73,7 +73,7 @@ namespace Together
 
         /// <summary>Whether the mouse is over the screen rect r.</summary>
         public static bool CheckCursorOverlap(ref Rect r) =>
-            r.Contains(new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y));
+            r.Contains(Event.current.mousePosition);
 
         public static void _GUI_SetTooltip(ref string key, ref string text)
         {

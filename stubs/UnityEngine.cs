@@ -239,14 +239,7 @@ namespace UnityEngine
         public Transform transform { get; }
         public bool activeSelf { get; private set; } = true;
         public void SetActive(bool v) => activeSelf = v;
-        public T AddComponent<T>() where T : Component, new()
-        {
-            T c = new T();
-            c.gameObject = this;
-            components.Add(c);
-            if (c is MonoBehaviour mb) Engine.Call(mb, "Awake");
-            return c;
-        }
+        public T AddComponent<T>() where T : Component, new() => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
             var c = (Component)Activator.CreateInstance(type);
@@ -805,6 +798,9 @@ namespace UnityEngine
                 Call(b, "Start");
             }
             foreach (MonoBehaviour b in behaviours) Call(b, "Update");
+            var due = Timers.Where(t => t.at <= Time.time).ToList();
+            Timers.RemoveAll(due.Contains);
+            foreach (var t in due) t.action();
             foreach (KeyCode k in Input.Down)
             {
                 Gui(new Event { type = EventType.KeyDown, keyCode = k }, record: false);
@@ -812,13 +808,14 @@ namespace UnityEngine
             Screen.Clear();
             ClickTaken = false;
             Gui(new Event { type = EventType.Layout }, record: false);
-            Gui(new Event { type = EventType.Repaint, mousePosition = new Vector2(Input.mousePosition.x, UnityEngine.Screen.height - Input.mousePosition.y) }, record: true);
+            Gui(new Event { type = EventType.Repaint }, record: true);
             Input.Down.Clear();
         }
 
         private static void Gui(Event e, bool record)
         {
             List<string> saved = record ? null : Screen.ToList();
+            e.mousePosition = new Vector2(Input.mousePosition.x, UnityEngine.Screen.height - Input.mousePosition.y);
             Event.current = e;
             foreach (MonoBehaviour b in Components().OfType<MonoBehaviour>().Where(b => b.enabled)) Call(b, "OnGUI");
             if (!record)
