@@ -204,7 +204,8 @@ namespace UnityEngine
             }
         }
         public static void DontDestroyOnLoad(Object o) { }
-        public static T Instantiate<T>(T original) where T : Object => (T)original.MemberwiseClone();
+        // A GameObject copy is a new scene object with copies of its components and children.
+        public static T Instantiate<T>(T original) where T : Object => original is GameObject g ? (T)(Object)g.Clone() : (T)original.MemberwiseClone();
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             if (original == null) return null;
@@ -247,6 +248,22 @@ namespace UnityEngine
             components.Add(c);
             if (c is MonoBehaviour mb) Engine.Call(mb, "Awake");
             return c;
+        }
+        internal GameObject Clone()
+        {
+            var copy = new GameObject(name) { activeSelf = activeSelf };
+            copy.transform.localPosition = transform.localPosition;
+            copy.transform.localScale = transform.localScale;
+            copy.transform.rotation = transform.rotation;
+            foreach (Component c in components.Where(c => !(c is Transform)))
+            {
+                var k = Instantiate(c);
+                k.gameObject = copy;
+                copy.components.Add(k);
+                if (k is MonoBehaviour mb) mb.started = false;
+            }
+            foreach (Transform child in transform.children.ToList()) child.gameObject.Clone().transform.SetParent(copy.transform, false);
+            return copy;
         }
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
         public bool TryGetComponent<T>(out T c) => (c = GetComponent<T>()) != null;
@@ -748,8 +765,10 @@ namespace UnityEngine
     public static class GUILayoutUtility
     {
         public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] o) => GetRect(style.CalcSize(content).x, style.lineHeight, o);
-        public static Rect GetLastRect() => new Rect(0, 0, 100, 20);
-        public static Rect GetRect(float w, float h, params GUILayoutOption[] o) => new Rect(0, 0, w, h);
+        // Controls have no places here: the last rect is the last one handed out.
+        private static Rect _last = new Rect(0, 0, 100, 20);
+        public static Rect GetLastRect() => _last;
+        public static Rect GetRect(float w, float h, params GUILayoutOption[] o) => _last = new Rect(0, 0, w, h);
     }
 
     // The engine loop a host drives: time, key presses, pending clicks and typing, the screen
@@ -845,7 +864,15 @@ namespace UnityEngine.Networking
         public bool isDone => _task != null && _task.IsCompleted;
         public float downloadProgress => isDone ? 1f : 0f;
         private readonly Dictionary<string, string> _headers = new Dictionary<string, string>();
-        public static UnityWebRequest Get(string url) => new UnityWebRequest { url = url };
+        // The releases API is not called here: RELEASES_HOST (by default http://localhost:8787)
+        // takes the place of its host, so a local server can answer.
+        public static UnityWebRequest Get(string url) => new UnityWebRequest { url = Releases(url) };
+        internal static string Releases(string url)
+        {
+            const string api = "https://api.github.com/";
+            if (!url.StartsWith(api, StringComparison.OrdinalIgnoreCase)) return url;
+            return (Environment.GetEnvironmentVariable("RELEASES_HOST") ?? "http://localhost:8787").TrimEnd('/') + "/" + url.Substring(api.Length);
+        }
         public void SetRequestHeader(string name, string value) => _headers[name] = value;
         public UnityWebRequestAsyncOperation SendWebRequest()
         {

@@ -1,0 +1,63 @@
+/*
+ * Example host: plays the game's part for the plug-in and no more. It loads CasPrepared.dll as
+ * BepInEx's chainloader does (a GameObject with each plug-in class, whose Awake runs), runs frames
+ * and reads lines from standard input until it ends:
+ *   key F4            press a key, then run a frame
+ *   click Buy         click the drawn control with that label, then run a frame
+ *   type some text    type into the focused text field, then run a frame
+ *   frames 60         run 60 frames (60 a second)
+ *   run               start a run: a world, and the local player (the host) spawned in it
+ *   screen            print the controls drawn in the last frame
+ *   # ...             a comment
+ *   anything else     a line typed into the game console, such as "casprep help"
+ * The first argument is the game folder (BepInEx/config and the rest); by default a temp folder.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using UnityEngine;
+
+Paths.GameRootPath = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "casprep-game");
+var console = new GameObject("Console").AddComponent<ConsoleScript>();
+foreach (var (id, name, value) in new[] { ("bandage", "Bandage", 20), ("pistol", "Pistol", 150), ("pistolammo", "Pistol ammo", 40), ("waterbottle", "Water bottle", 30), ("medkit", "Medkit", 120) })
+    Item.GlobalItems[id] = new ItemInfo { fullName = name, value = value, weight = 1f, category = "Trader" };
+
+Assembly plugin = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "CasPrepared.dll"));
+foreach (Type type in plugin.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract))
+    new GameObject(type.FullName).AddComponent(type);
+
+void Frame()
+{
+    CUCoreLib.Networking.MultiplayerApi.Pump();
+    Engine.Frame();
+}
+
+Frame();
+string line;
+while ((line = Console.ReadLine()) != null)
+{
+    line = line.Trim();
+    string word = line.Split(' ')[0], rest = line.Substring(word.Length).Trim();
+    Console.WriteLine("> " + line);
+    switch (word)
+    {
+        case "": case "#": break;
+        case "key": Engine.PressKey(Enum.Parse<KeyCode>(rest, true)); Frame(); break;
+        case "click": Engine.PendingClick = rest; Frame(); if (!Engine.ClickTaken) Console.WriteLine("(nothing drawn is labelled " + rest + ")"); break;
+        case "type": Engine.PendingText = rest; Frame(); break;
+        case "frames": for (int i = int.Parse(rest); i > 0; i--) Frame(); break;
+        case "screen": Engine.Screen.ForEach(Console.WriteLine); break;
+        case "run":
+            Together.Net.IsRunning = Together.Net.IsServer = true;
+            new GameObject("World").AddComponent<WorldGeneration>();
+            var body = new GameObject("Player").AddComponent<Body>();
+            Together.ScavPlayer.LocalPlayer = Together.ScavPlayer.Join(1, "Host", 1, body);
+            PlayerCamera.main = new GameObject("Camera").AddComponent<PlayerCamera>();
+            PlayerCamera.main.body = body;
+            Frame();
+            break;
+        default: console.Submit(line); Frame(); break;
+    }
+}
