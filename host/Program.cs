@@ -28,13 +28,7 @@ Assembly plugin = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "CasP
 foreach (Type type in plugin.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract))
     new GameObject(type.FullName).AddComponent(type);
 
-void Frame()
-{
-    CUCoreLib.Networking.MultiplayerApi.Pump();
-    Engine.Frame();
-}
-
-Frame();
+Engine.Frame();
 string line;
 while ((line = Console.ReadLine()) != null)
 {
@@ -44,10 +38,10 @@ while ((line = Console.ReadLine()) != null)
     switch (word)
     {
         case "": case "#": break;
-        case "key": Engine.PressKey(Enum.Parse<KeyCode>(rest, true)); Frame(); break;
-        case "click": Engine.PendingClick = rest; Frame(); if (!Engine.ClickTaken) Console.WriteLine("(nothing drawn is labelled " + rest + ")"); break;
-        case "type": Engine.PendingText = rest; Frame(); break;
-        case "frames": for (int i = int.Parse(rest); i > 0; i--) Frame(); break;
+        case "key": Engine.PressKey(Enum.Parse<KeyCode>(rest, true)); Engine.Frame(); break;
+        case "click": Engine.PendingClick = rest; Engine.Frame(); if (!Engine.ClickTaken) Console.WriteLine("(nothing drawn is labelled " + rest + ")"); break;
+        case "type": Engine.PendingText = rest; Engine.Frame(); break;
+        case "frames": for (int i = int.Parse(rest); i > 0; i--) Engine.Frame(); break;
         case "screen": Engine.Screen.ForEach(Console.WriteLine); break;
         case "run":
             Together.Net.IsRunning = Together.Net.IsServer = true;
@@ -56,8 +50,8 @@ while ((line = Console.ReadLine()) != null)
             Together.ScavPlayer.LocalPlayer = Together.ScavPlayer.Join(1, "Host", 1, body);
             PlayerCamera.main = new GameObject("Camera").AddComponent<PlayerCamera>();
             PlayerCamera.main.body = body;
-            Frame();
+            Engine.Frame();
             break;
-        default: console.Submit(line); Frame(); break;
+        default: console.Submit(line); Engine.Frame(); break;
     }
 }

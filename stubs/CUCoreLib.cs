@@ -228,8 +228,8 @@ namespace CUCoreLib.Helpers
 namespace CUCoreLib.Networking
 {
     /// <summary>
-    /// The wire between peers. Every message waits in a queue until the host calls Pump, once a
-    /// frame; the server's handlers then run as the server, with the sending client's id.
+    /// The wire between peers. Every message waits in a queue until Engine.Frame calls Pump, once
+    /// a frame; the server's handlers then run as the server, with the sending client's id.
     /// </summary>
     public static class MultiplayerApi
     {
@@ -263,7 +263,7 @@ namespace CUCoreLib.Networking
         }
 
         /// <summary>Delivers what is on the wire now; answers sent meanwhile wait for the next call.</summary>
-        public static void Pump()
+        internal static void Pump()
         {
             for (int n = Wire.Count; n > 0; n--) Wire.Dequeue()();
         }

@@ -802,10 +802,11 @@ namespace UnityEngine
 
         public static void PressKey(KeyCode key) => Input.Down.Add(key);
 
-        // One frame: Start once, Update, then OnGUI for a key event if a key went down and for
-        // Repaint, whose controls become the screen record.
+        // One frame: the network's waiting messages, Start once, Update, then OnGUI for a key event
+        // if a key went down and for Repaint, whose controls become the screen record.
         public static void Frame()
         {
+            CUCoreLib.Networking.MultiplayerApi.Pump();
             Time.frameCount++;
             Time.time += Time.deltaTime;
             Time.unscaledTime += Time.unscaledDeltaTime;
@@ -867,7 +868,7 @@ namespace UnityEngine.Networking
         // The releases API is not called here: RELEASES_HOST (by default http://localhost:8787)
         // takes the place of its host, so a local server can answer.
         public static UnityWebRequest Get(string url) => new UnityWebRequest { url = Releases(url) };
-        internal static string Releases(string url)
+        private static string Releases(string url)
         {
             const string api = "https://api.github.com/";
             if (!url.StartsWith(api, StringComparison.OrdinalIgnoreCase)) return url;
