@@ -3,11 +3,12 @@
  * BepInEx's chainloader does (a GameObject with each plug-in class, whose Awake runs), runs frames
  * and reads lines from standard input until it ends:
  *   key F4            press a key, then run a frame
- *   click Buy         click the drawn control with that label, then run a frame
+ *   click Buy         click the drawn control with that label, or the one under it, then a frame
  *   type some text    type into the focused text field, then run a frame
  *   frames 60         run 60 frames (60 a second)
  *   run               start a run: a world, and the local player (the host) spawned in it
- *   screen            print the controls drawn in the last frame
+ *   run client        the same, with the local player a client whose requests cross the network
+ *   screen            print the controls drawn in the last frame, then each container in the world
  *   # ...             a comment
  *   anything else     a line typed into the game console, such as "casprep help"
  * The first argument is the game folder (BepInEx/config and the rest); by default a temp folder.
@@ -21,8 +22,7 @@ using UnityEngine;
 
 Paths.GameRootPath = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "casprep-game");
 var console = new GameObject("Console").AddComponent<ConsoleScript>();
-foreach (var (id, name, value) in new[] { ("bandage", "Bandage", 20), ("pistol", "Pistol", 150), ("pistolammo", "Pistol ammo", 40), ("waterbottle", "Water bottle", 30), ("medkit", "Medkit", 120) })
-    Item.GlobalItems[id] = new ItemInfo { fullName = name, value = value, weight = 1f, category = "Trader" };
+GameContent.Load();
 
 Assembly plugin = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "CasPrepared.dll"));
 foreach (Type type in plugin.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract))
@@ -42,16 +42,12 @@ while ((line = Console.ReadLine()) != null)
         case "click": Engine.PendingClick = rest; Engine.Frame(); if (!Engine.ClickTaken) Console.WriteLine("(nothing drawn is labelled " + rest + ")"); break;
         case "type": Engine.PendingText = rest; Engine.Frame(); break;
         case "frames": for (int i = int.Parse(rest); i > 0; i--) Engine.Frame(); break;
-        case "screen": Engine.Screen.ForEach(Console.WriteLine); break;
-        case "run":
-            Together.Net.IsRunning = Together.Net.IsServer = true;
-            new GameObject("World").AddComponent<WorldGeneration>();
-            var body = new GameObject("Player").AddComponent<Body>();
-            Together.ScavPlayer.LocalPlayer = Together.ScavPlayer.Join(1, "Host", 1, body);
-            PlayerCamera.main = new GameObject("Camera").AddComponent<PlayerCamera>();
-            PlayerCamera.main.body = body;
-            Engine.Frame();
+        case "screen":
+            Engine.Screen.ForEach(Console.WriteLine);
+            foreach (Container c in UnityEngine.Object.FindObjectsOfType<Container>())
+                Console.WriteLine($"{c.gameObject.name} at {c.transform.position}: {string.Join(", ", c.items.Select(i => i.Name))}");
             break;
+        case "run": GameContent.StartRun(rest == "client"); Engine.Frame(); break;
         default: console.Submit(line); Engine.Frame(); break;
     }
 }

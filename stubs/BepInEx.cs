@@ -80,14 +80,12 @@ namespace BepInEx.Logging
     public class ManualLogSource
     {
         public string SourceName { get; }
-        /// <summary>Every line logged, so a host can read them back.</summary>
-        public static event Action<LogLevel, string, string> LogEvent;
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
         public void Log(LogLevel level, object data)
         {
-            Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
-            LogEvent?.Invoke(level, SourceName, data?.ToString());
+            // Printed with the engine's output, so a host can read the lines back.
+            UnityEngine.Engine.Log($"[{level,-7}:{SourceName,10}] {data}");
         }
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);

@@ -42,6 +42,47 @@ public class Item : MonoBehaviour
     public float wetTime;
 }
 
+/// <summary>
+/// The game's content a run needs: a few items its traders sell, each with its prefab in
+/// Resources, and the watch, whose talker the game copies for spoken lines.
+/// </summary>
+public static class GameContent
+{
+    public static void Load()
+    {
+        foreach (var (id, name, value) in new[] { ("bandage", "Bandage", 20), ("pistol", "Pistol", 150), ("pistolammo", "Pistol ammo", 40), ("waterbottle", "Water bottle", 30), ("medkit", "Medkit", 120) })
+        {
+            Item.GlobalItems[id] = new ItemInfo { fullName = name, value = value, weight = 1f, category = "Trader" };
+            Resources.Assets[id] = Utils.Create(id, Vector2.zero, 0f);
+            ((GameObject)Resources.Assets[id]).SetActive(false);
+        }
+        var balloon = new GameObject("balloon");
+        balloon.SetActive(false);
+        var watch = new GameObject("watch");
+        watch.AddComponent<Talker>().textPrefab = balloon;
+        watch.SetActive(false);
+        Resources.Assets["watch"] = watch;
+    }
+
+    /// <summary>
+    /// Starts a run of a session: a new world and the local player spawned in it, the host or a
+    /// client whose requests cross the network.
+    /// </summary>
+    public static Together.ScavPlayer StartRun(bool client)
+    {
+        Together.Net.IsRunning = true;
+        Together.Net.IsServer = !client;
+        Together.ScavPlayer.AllPlayers.Clear();
+        Together.ScavPlayer.ClientIdToPlayerDict.Clear();
+        new GameObject("World").AddComponent<WorldGeneration>();
+        var body = new GameObject("Player").AddComponent<Body>();
+        Together.ScavPlayer.LocalPlayer = Together.ScavPlayer.Join(client ? (ushort)2 : (ushort)1, client ? "Client" : "Host", client ? 2UL : 1UL, body);
+        PlayerCamera.main = new GameObject("Camera").AddComponent<PlayerCamera>();
+        PlayerCamera.main.body = body;
+        return Together.ScavPlayer.LocalPlayer;
+    }
+}
+
 public class Body : MonoBehaviour
 {
     public bool alive = true;
@@ -201,19 +242,30 @@ public class ConsoleScript : MonoBehaviour
     public static ConsoleScript instance;
     public static readonly Dictionary<string, Command> Commands = new Dictionary<string, Command>();
 
-    private void Awake() => instance = this;
+    // The game's console sets the session's cheat rules: "sv_cheats 1", "AllowClientCheatCommands 0".
+    private void Awake()
+    {
+        instance = this;
+        Commands["sv_cheats"] = new Command("sv_cheats", "Allow cheat commands.", a => Together.Multiplayer.rules.sv_cheats = a.Length > 1 && a[1] == "1", null, null);
+        Commands["AllowClientCheatCommands"] = new Command("AllowClientCheatCommands", "Allow clients cheat commands.", a => Together.Multiplayer.rules.AllowClientCheatCommands = a.Length > 1 && a[1] == "1", null, null);
+    }
 
     public void LogToConsole(string text) => Print(text);
 
     internal static void Print(string text) => Engine.Log(text);
 
-    /// <summary>Runs a typed line: the command named by its first word gets all its words.</summary>
+    /// <summary>
+    /// Runs a typed line: the command named by its first word gets all its words, and what it
+    /// throws is printed as its error.
+    /// </summary>
     public void Submit(string line)
     {
         string[] args = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (args.Length == 0) return;
-        if (Commands.TryGetValue(args[0], out var command)) command.action(args);
-        else LogToConsole("Unknown command: " + args[0]);
+        if (!Commands.TryGetValue(args[0], out var command)) LogToConsole("Unknown command: " + args[0]);
+        else
+            try { command.action(args); }
+            catch (Exception e) { LogToConsole(e.Message); }
     }
 
     private void HandleDescriptionText(string[] args) { }
@@ -226,6 +278,9 @@ public class Talker : MonoBehaviour
     public AudioClip talkSoundCustom;
     public bool isSoundGlobal;
     public Component text;
+
+    // The speech balloon is made from the text prefab when the talker starts.
+    private void Start() => text = textPrefab != null ? Instantiate(textPrefab).transform : null;
 
     public void Talk(string line, AudioClip sound, bool a, bool b) => ConsoleScript.Print("[talk] " + line);
 }

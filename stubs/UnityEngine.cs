@@ -604,7 +604,8 @@ namespace UnityEngine
     public delegate void WindowFunction(int id);
 
     // Immediate-mode GUI: each control adds a line to the frame's record. A button whose label
-    // matches the pending click returns true once; a text field takes the pending text when it is
+    // matches the pending click returns true once, as does a button without a label under a label
+    // that matches it (found in the layout pass, clicked in the next one); a text field takes the pending text when it is
     // the focused control, or the first field drawn when nothing is focused.
     public static class GUI
     {
@@ -618,6 +619,8 @@ namespace UnityEngine
         private static string _nextName;
         private static string _focused = "";
         private static int _indent;
+        internal static int Blanks, BlankHit;
+        private static Rect _blank;
 
         internal static string Indent => new string(' ', _indent * 2);
         internal static void Record(string line) => Engine.Screen.Add(Indent + line + (enabled ? "" : " (disabled)"));
@@ -649,7 +652,12 @@ namespace UnityEngine
         public static void Label(Rect r, string text) => Label(r, new GUIContent(text), skin.label);
         public static void Label(Rect r, string text, GUIStyle style) => Label(r, new GUIContent(text), style);
         public static void Label(Rect r, GUIContent c) => Label(r, c, skin.label);
-        public static void Label(Rect r, GUIContent c, GUIStyle style) { if (!string.IsNullOrEmpty(Text(c))) Record(Text(c)); }
+        public static void Label(Rect r, GUIContent c, GUIStyle style)
+        {
+            if (string.IsNullOrEmpty(Text(c))) return;
+            Record(Text(c));
+            if (Text(c) == Engine.PendingClick && Blanks > 0 && _blank.Contains(r.center)) BlankHit = Blanks;
+        }
         public static void Box(Rect r, string text) => Box(r, new GUIContent(text), skin.box);
         public static void Box(Rect r, string text, GUIStyle style) => Box(r, new GUIContent(text), style);
         public static void Box(Rect r, GUIContent c, GUIStyle style) { if (!string.IsNullOrEmpty(Text(c))) Record(Text(c)); }
@@ -659,7 +667,11 @@ namespace UnityEngine
         public static bool Button(Rect r, GUIContent c, GUIStyle style)
         {
             Record($"[{Text(c)}]");
-            return Clicked(Text(c));
+            if (Text(c) != "") return Clicked(Text(c));
+            _blank = r;
+            if (++Blanks != BlankHit) return false;
+            BlankHit = 0;
+            return Clicked(Engine.PendingClick);
         }
         public static bool Toggle(Rect r, bool value, string text) => Toggle(r, value, new GUIContent(text), skin.toggle);
         public static bool Toggle(Rect r, bool value, string text, GUIStyle style) => Toggle(r, value, new GUIContent(text), style);
@@ -765,10 +777,11 @@ namespace UnityEngine
     public static class GUILayoutUtility
     {
         public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] o) => GetRect(style.CalcSize(content).x, style.lineHeight, o);
-        // Controls have no places here: the last rect is the last one handed out.
+        // Controls have no places here: the last rect is the last one handed out, as wide as a
+        // window's column when it expands.
         private static Rect _last = new Rect(0, 0, 100, 20);
         public static Rect GetLastRect() => _last;
-        public static Rect GetRect(float w, float h, params GUILayoutOption[] o) => _last = new Rect(0, 0, w, h);
+        public static Rect GetRect(float w, float h, params GUILayoutOption[] o) => _last = new Rect(0, 0, o.Any(x => x.kind == "ew" && x.value > 0) ? 400 : w, h);
     }
 
     // The engine loop a host drives: time, key presses, pending clicks and typing, the screen
@@ -803,7 +816,8 @@ namespace UnityEngine
         public static void PressKey(KeyCode key) => Input.Down.Add(key);
 
         // One frame: the network's waiting messages, Start once, Update, then OnGUI for a key event
-        // if a key went down and for Repaint, whose controls become the screen record.
+        // if a key went down, a mouse event if a click is pending, Layout, and Repaint, whose
+        // controls become the screen record.
         public static void Frame()
         {
             CUCoreLib.Networking.MultiplayerApi.Pump();
@@ -827,9 +841,11 @@ namespace UnityEngine
             }
             Screen.Clear();
             ClickTaken = false;
+            if (PendingClick != null) Gui(new Event { type = EventType.MouseDown }, record: false);
             Gui(new Event { type = EventType.Layout }, record: false);
             Gui(new Event { type = EventType.Repaint }, record: true);
             Input.Down.Clear();
+            PendingClick = PendingText = null;
         }
 
         private static void Gui(Event e, bool record)
@@ -837,6 +853,7 @@ namespace UnityEngine
             List<string> saved = record ? null : Screen.ToList();
             e.mousePosition = new Vector2(Input.mousePosition.x, UnityEngine.Screen.height - Input.mousePosition.y);
             Event.current = e;
+            GUI.Blanks = 0;
             foreach (MonoBehaviour b in Components().OfType<MonoBehaviour>().Where(b => b.enabled)) Call(b, "OnGUI");
             if (!record)
             {

@@ -21,7 +21,29 @@ namespace CasPrepared.Tests
             _started = true;
             Paths.GameRootPath = Directory.CreateTempSubdirectory().FullName;
             Console = new GameObject("Console").AddComponent<ConsoleScript>();
+            GameContent.Load();
             new GameObject(typeof(Plugin).FullName).AddComponent<Plugin>();
+        }
+
+        /// <summary>A new run with the default settings, played until the host offers the menu.</summary>
+        public static Together.ScavPlayer Run(bool client = false, int frames = 400)
+        {
+            Start();
+            ModConfig.Init(new BepInEx.Configuration.ConfigFile(Path.GetTempFileName(), false));
+            var player = GameContent.StartRun(client);
+            Frames(frames);
+            return player;
+        }
+
+        public static void Frames(int n)
+        {
+            for (; n > 0; n--) Engine.Frame();
+        }
+
+        public static void Click(string label)
+        {
+            Engine.PendingClick = label;
+            Engine.Frame();
         }
     }
 }
