@@ -6,6 +6,7 @@
  *   click Buy         click the drawn control with that label, or the one under it, then a frame
  *   type some text    type into the focused text field, then run a frame
  *   frames 60         run 60 frames (60 a second)
+ *   tab casprep se    press Tab in the console after that text: its hint, completions and the line
  *   run               start a run: a world, and the local player (the host) spawned in it
  *   run client        the same, with the local player a client whose requests cross the network
  *   screen            print the controls drawn in the last frame, then each container in the world
@@ -32,6 +33,7 @@ Engine.Frame();
 string line;
 while ((line = Console.ReadLine()) != null)
 {
+    string typed = line.TrimStart();
     line = line.Trim();
     string word = line.Split(' ')[0], rest = line.Substring(word.Length).Trim();
     Console.WriteLine("> " + line);
@@ -41,6 +43,7 @@ while ((line = Console.ReadLine()) != null)
         case "key": Engine.PressKey(Enum.Parse<KeyCode>(rest, true)); Engine.Frame(); break;
         case "click": Engine.PendingClick = rest; Engine.Frame(); if (!Engine.ClickTaken) Console.WriteLine("(nothing drawn is labelled " + rest + ")"); break;
         case "type": Engine.PendingText = rest; Engine.Frame(); break;
+        case "tab": Console.WriteLine(console.Tab(typed.Substring(4))); break;
         case "frames": for (int i = int.Parse(rest); i > 0; i--) Engine.Frame(); break;
         case "screen":
             Engine.Screen.ForEach(Console.WriteLine);

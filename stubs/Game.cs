@@ -43,16 +43,17 @@ public class Item : MonoBehaviour
 }
 
 /// <summary>
-/// The game's content a run needs: a few items its traders sell, each with its prefab in
-/// Resources, and the watch, whose talker the game copies for spoken lines.
+/// The game's content a run needs: a few items its traders sell and one they don't, each with
+/// its prefab in Resources, and the watch, whose talker the game copies for spoken lines.
 /// </summary>
 public static class GameContent
 {
     public static void Load()
     {
-        foreach (var (id, name, value) in new[] { ("bandage", "Bandage", 20), ("pistol", "Pistol", 150), ("pistolammo", "Pistol ammo", 40), ("waterbottle", "Water bottle", 30), ("medkit", "Medkit", 120) })
+        foreach (var (id, name, value, category) in new[] { ("bandage", "Bandage", 20, "medical"), ("pistol", "Pistol", 150, "weapon"),
+            ("pistolammo", "Pistol ammo", 40, "ammo"), ("waterbottle", "Water bottle", 30, "water"), ("medkit", "Medkit", 120, "medical"), ("keycard", "Keycard", 60, "key") })
         {
-            Item.GlobalItems[id] = new ItemInfo { fullName = name, value = value, weight = 1f, category = "Trader" };
+            Item.GlobalItems[id] = new ItemInfo { fullName = name, value = value, weight = 1f, category = category, untradeable = id == "keycard" };
             Resources.Assets[id] = Utils.Create(id, Vector2.zero, 0f);
             ((GameObject)Resources.Assets[id]).SetActive(false);
         }
@@ -268,8 +269,33 @@ public class ConsoleScript : MonoBehaviour
             catch (Exception e) { LogToConsole(e.Message); }
     }
 
-    private void HandleDescriptionText(string[] args) { }
-    private void TryFinishCommandPart(string[] args) { }
+    /// <summary>
+    /// Tab on a partly typed line: prints the hint for the word being typed and the values that
+    /// complete it from the command's autofill, and returns the line with a single match filled in.
+    /// </summary>
+    public string Tab(string line)
+    {
+        string[] args = line.Split(' ');
+        HandleDescriptionText(args);
+        TryFinishCommandPart(args);
+        return string.Join(" ", args);
+    }
+
+    // The hint of the word being typed: slot 0 is the word after the command's name.
+    private void HandleDescriptionText(string[] args)
+    {
+        int slot = args.Length - 2;
+        if (Commands.TryGetValue(args[0], out var c) && c.argDescription != null && slot >= 0 && slot < c.argDescription.Length)
+            Print($"{c.argDescription[slot].Item1}: {c.argDescription[slot].Item2}");
+    }
+
+    private void TryFinishCommandPart(string[] args)
+    {
+        if (!Commands.TryGetValue(args[0], out var c) || c.argAutofill == null || !c.argAutofill.TryGetValue(args.Length - 2, out var values)) return;
+        var matches = values.Where(v => v.StartsWith(args[^1], StringComparison.OrdinalIgnoreCase)).ToList();
+        if (matches.Count == 1) args[^1] = matches[0];
+        else Print(string.Join(" ", matches));
+    }
 }
 
 public class Talker : MonoBehaviour

@@ -22,13 +22,20 @@ namespace CasPrepared.Tests
             Paths.GameRootPath = Directory.CreateTempSubdirectory().FullName;
             Console = new GameObject("Console").AddComponent<ConsoleScript>();
             GameContent.Load();
+            // Starter Kits stands in the chainloader's table before the plug-in starts, as when
+            // both are installed; the plug-in reads that table once.
+            BepInEx.Bootstrap.Chainloader.PluginInfos[Interop.LoadoutInterop.StarterKitsGuid] = new PluginInfo { Metadata = new BepInPlugin(Interop.LoadoutInterop.StarterKitsGuid, "Starter Kits", "1.2.0") };
             new GameObject(typeof(Plugin).FullName).AddComponent<Plugin>();
         }
 
-        /// <summary>A new run with the default settings, played until the host offers the menu.</summary>
+        /// <summary>
+        /// A new run with the default settings and no cheats, played until the host offers the
+        /// menu.
+        /// </summary>
         public static Together.ScavPlayer Run(bool client = false, int frames = 400)
         {
             Start();
+            Together.Multiplayer.rules.sv_cheats = Together.Multiplayer.rules.AllowClientCheatCommands = false;
             ModConfig.Init(new BepInEx.Configuration.ConfigFile(Path.GetTempFileName(), false));
             var player = GameContent.StartRun(client);
             Frames(frames);
@@ -38,6 +45,14 @@ namespace CasPrepared.Tests
         public static void Frames(int n)
         {
             for (; n > 0; n--) Engine.Frame();
+        }
+
+        /// <summary>A console line; returns what it printed.</summary>
+        public static System.Collections.Generic.List<string> Type(string line)
+        {
+            Engine.Output.Clear();
+            Console.Submit(line);
+            return new System.Collections.Generic.List<string>(Engine.Output);
         }
 
         public static void Click(string label)
