@@ -3,7 +3,9 @@
  * BepInEx's chainloader does (a GameObject with each plug-in class, whose Awake runs), runs frames
  * and reads lines from standard input until it ends:
  *   key F4            press a key, then run a frame
- *   click Buy         click the drawn control with that label, or the one under it, then a frame
+ *   click Buy         click the drawn control with that label, or the one under it, then a frame;
+ *                     "click #12" clicks the 12th button (icons and rows show as [#12]), and a
+ *                     click on a text field's name focuses it for "type"
  *   type some text    type into the focused text field, then run a frame
  *   frames 60         run 60 frames (60 a second)
  *   tab casprep se    press Tab in the console after that text: its hint, completions and the line

@@ -161,8 +161,47 @@ namespace CUCoreLib.Registries
 
         public static void Register(ModOptionDefinition definition)
         {
+            if (Options.Count == 0) new GameObject("Mod options").AddComponent<ModOptionsMenu>();
             Options.Add(definition);
             Settings.Add(new Setting(definition));
+        }
+    }
+
+    /// <summary>
+    /// The menu itself, open while Escape has toggled it on as the game's pause menu does: a row a
+    /// setting, its label and a field named by its id holding its value. Text typed there is read
+    /// as the row's kind, kept in its range, and set as the row's control would.
+    /// </summary>
+    internal sealed class ModOptionsMenu : MonoBehaviour
+    {
+        private bool _open;
+
+        private void Update()
+        {
+            if (Input.GetKeyDown(KeyCode.Escape)) _open = !_open;
+        }
+
+        private void OnGUI()
+        {
+            if (_open) GUI.Window(0, new Rect(0, 0, 600, 900), _ => Rows(), "MOD OPTIONS");
+        }
+
+        private static void Rows()
+        {
+            foreach (ModOptionDefinition d in ModOptionsRegistry.Options)
+            {
+                Setting setting = Settings.Get<Setting>(d.Id);
+                string shown = Convert.ToString(setting.Value, System.Globalization.CultureInfo.InvariantCulture);
+                GUILayout.Label(d.Label);
+                GUI.SetNextControlName(d.Id);
+                string typed = GUILayout.TextField(shown);
+                if (typed == shown) continue;
+                var culture = System.Globalization.CultureInfo.InvariantCulture;
+                if (d.Kind == "bool" && bool.TryParse(typed, out bool b)) setting.SetValue(b);
+                else if ((d.Kind == "int" || d.Kind == "dropdown") && int.TryParse(typed, out int i)) setting.SetValue((int)Mathf.Clamp(i, d.Min, d.Max));
+                else if (d.Kind == "float" && float.TryParse(typed, System.Globalization.NumberStyles.Float, culture, out float f)) setting.SetValue(Mathf.Clamp(f, d.Min, d.Max));
+                else if (d.Kind == "key" && Enum.TryParse(typed, true, out KeyCode k)) setting.SetValue(k);
+            }
         }
     }
 

@@ -330,7 +330,12 @@ public class Setting
     public object Value;
     public Setting(ModOptionDefinition definition) { Definition = definition; Value = definition.Value; }
 
-    public void SetValue(object value) => Value = value;
+    /// <summary>Moves the row to the value, and its option hears of the change.</summary>
+    public void SetValue(object value)
+    {
+        Value = value;
+        Definition.Changed?.Invoke(value);
+    }
 }
 
 public static class Settings

@@ -604,9 +604,10 @@ namespace UnityEngine
     public delegate void WindowFunction(int id);
 
     // Immediate-mode GUI: each control adds a line to the frame's record. A button whose label
-    // matches the pending click returns true once, as does a button without a label under a label
-    // that matches it (found in the layout pass, clicked in the next one); a text field takes the pending text when it is
-    // the focused control, or the first field drawn when nothing is focused.
+    // matches the pending click returns true once, as does a button without a label by its number
+    // among the buttons ("#3"), and the last button under the first label that matches (found in the
+    // mouse pass, clicked in the next one). A text field takes the pending text when it is the focused
+    // control (a click on its name focuses it), or the first field drawn when nothing is focused.
     public static class GUI
     {
         public static GUISkin skin { get; set; } = new GUISkin();
@@ -619,8 +620,8 @@ namespace UnityEngine
         private static string _nextName;
         private static string _focused = "";
         private static int _indent;
-        internal static int Blanks, BlankHit;
-        private static Rect _blank;
+        internal static readonly List<Rect> Blanks = new List<Rect>();
+        internal static int BlankHit = -1;
 
         internal static string Indent => new string(' ', _indent * 2);
         internal static void Record(string line) => Engine.Screen.Add(Indent + line + (enabled ? "" : " (disabled)"));
@@ -640,6 +641,8 @@ namespace UnityEngine
             string name = _nextName;
             _nextName = null;
             Record($"{kind}{(name != null ? " " + name : "")} {{{text}}}");
+            // A click on a named field by its name gives it the focus.
+            if (name != null && Clicked(name)) _focused = name;
             if (enabled && Engine.PendingText != null && (name == null ? _focused == "" : name == _focused))
             {
                 text = Engine.PendingText;
@@ -656,7 +659,8 @@ namespace UnityEngine
         {
             if (string.IsNullOrEmpty(Text(c))) return;
             Record(Text(c));
-            if (Text(c) == Engine.PendingClick && Blanks > 0 && _blank.Contains(r.center)) BlankHit = Blanks;
+            int under = Text(c) == Engine.PendingClick ? Blanks.FindLastIndex(b => b.Contains(r.center)) : -1;
+            if (under >= 0 && BlankHit < 0) BlankHit = under;
         }
         public static void Box(Rect r, string text) => Box(r, new GUIContent(text), skin.box);
         public static void Box(Rect r, string text, GUIStyle style) => Box(r, new GUIContent(text), style);
@@ -666,11 +670,12 @@ namespace UnityEngine
         public static bool Button(Rect r, GUIContent c) => Button(r, c, skin.button);
         public static bool Button(Rect r, GUIContent c, GUIStyle style)
         {
-            Record($"[{Text(c)}]");
-            if (Text(c) != "") return Clicked(Text(c));
-            _blank = r;
-            if (++Blanks != BlankHit) return false;
-            BlankHit = 0;
+            // A button without a label (an icon, a row) is shown and clicked by its number.
+            Blanks.Add(r);
+            string label = Text(c) != "" ? Text(c) : "#" + Blanks.Count;
+            Record($"[{label}]");
+            if (Text(c) != "" || Blanks.Count - 1 != BlankHit) return Clicked(label);
+            BlankHit = -1;
             return Clicked(Engine.PendingClick);
         }
         public static bool Toggle(Rect r, bool value, string text) => Toggle(r, value, new GUIContent(text), skin.toggle);
@@ -846,6 +851,7 @@ namespace UnityEngine
             Gui(new Event { type = EventType.Repaint }, record: true);
             Input.Down.Clear();
             PendingClick = PendingText = null;
+            GUI.BlankHit = -1;
         }
 
         private static void Gui(Event e, bool record)
@@ -853,7 +859,7 @@ namespace UnityEngine
             List<string> saved = record ? null : Screen.ToList();
             e.mousePosition = new Vector2(Input.mousePosition.x, UnityEngine.Screen.height - Input.mousePosition.y);
             Event.current = e;
-            GUI.Blanks = 0;
+            GUI.Blanks.Clear();
             foreach (MonoBehaviour b in Components().OfType<MonoBehaviour>().Where(b => b.enabled)) Call(b, "OnGUI");
             if (!record)
             {

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using BepInEx;
 using CasPrepared;
 using UnityEngine;
@@ -36,10 +37,17 @@ namespace CasPrepared.Tests
         {
             Start();
             Together.Multiplayer.rules.sv_cheats = Together.Multiplayer.rules.AllowClientCheatCommands = false;
-            ModConfig.Init(new BepInEx.Configuration.ConfigFile(Path.GetTempFileName(), false));
+            ResetSettings();
             var player = GameContent.StartRun(client);
             Frames(frames);
             return player;
+        }
+
+        /// <summary>Puts every setting back to its default, through the entries the plug-in bound.</summary>
+        public static void ResetSettings()
+        {
+            foreach (var field in typeof(ModConfig).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static))
+                if (field.GetValue(null) is BepInEx.Configuration.ConfigEntryBase entry) entry.BoxedValue = entry.DefaultValue;
         }
 
         public static void Frames(int n)
@@ -60,5 +68,24 @@ namespace CasPrepared.Tests
             Engine.PendingClick = label;
             Engine.Frame();
         }
+
+        /// <summary>Clicks the named field, then types the text into it.</summary>
+        public static void Enter(string field, string text)
+        {
+            Click(field);
+            Engine.PendingText = text;
+            Engine.Frame();
+        }
+
+        /// <summary>Clicks the nth button without a label ("#12") drawn after the label or field named so.</summary>
+        public static void ClickIcon(string after, int nth = 0)
+        {
+            Engine.Frame();
+            var lines = Engine.Screen.ConvertAll(l => l.Trim());
+            int start = lines.FindIndex(l => l == after || l.StartsWith("field " + after + " "));
+            Click(lines.Skip(start).Where(l => l.StartsWith("[#")).ElementAt(nth).Split(']')[0].Substring(1));
+        }
+
+        public static bool Shows(string line) => Engine.Screen.Exists(l => l.Trim() == line);
     }
 }

@@ -11,7 +11,7 @@ namespace CasPrepared.Tests
         {
             Game.Start();
             Net.IsRunning = false;
-            ModConfig.Init(new BepInEx.Configuration.ConfigFile(Path.GetTempFileName(), false));
+            Game.ResetSettings();
         }
 
         [Theory]

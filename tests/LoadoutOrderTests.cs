@@ -1,12 +1,10 @@
 using System.Collections.Generic;
-using System.IO;
-using BepInEx.Configuration;
 using CasPrepared;
 using Xunit;
 
 public class LoadoutOrderTests
 {
-    public LoadoutOrderTests() => ModConfig.Init(new ConfigFile(Path.GetTempFileName(), false));
+    public LoadoutOrderTests() => CasPrepared.Tests.Game.Start();
 
     [Fact]
     public void EmptyOrderIsRefused()
