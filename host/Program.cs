@@ -14,6 +14,7 @@
  *   screen            print the controls drawn in the last frame, then each container in the world
  *   # ...             a comment
  *   anything else     a line typed into the game console, such as "casprep help"
+ * Patchers in BepInEx/patchers run first, as BepInEx's preloader runs them.
  * The first argument is the game folder (BepInEx/config and the rest); by default a temp folder.
  */
 using System;
@@ -26,6 +27,12 @@ using UnityEngine;
 Paths.GameRootPath = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "casprep-game");
 var console = new GameObject("Console").AddComponent<ConsoleScript>();
 GameContent.Load();
+
+// BepInEx's preloader runs each patcher's Initialize from BepInEx/patchers before plug-ins load.
+if (Directory.Exists(Paths.PatcherPluginPath))
+    foreach (string dll in Directory.GetFiles(Paths.PatcherPluginPath, "*.dll", SearchOption.AllDirectories))
+        foreach (Type type in Assembly.LoadFrom(dll).GetExportedTypes())
+            type.GetMethod("Initialize", BindingFlags.Public | BindingFlags.Static, Type.EmptyTypes)?.Invoke(null, null);
 
 Assembly plugin = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "CasPrepared.dll"));
 foreach (Type type in plugin.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract))

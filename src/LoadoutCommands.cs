@@ -235,6 +235,9 @@ namespace CasPrepared
                     if (!Delivery.Preview(repeat)) throw new Exception("Your character is not in the world.");
                     Log("Delivery preview" + (repeat ? " (repeat line)." : "."));
                 }, i => i == 0 ? new List<string> { "first", "repeat" } : null, ("first/repeat", "Which set of voice lines to use."));
+            Add("update", "Check for a newer release; 'install' downloads it for the next start.",
+                p => { if (p.Length >= 1 && p[0].Equals("install", StringComparison.OrdinalIgnoreCase)) Updater.Install(); else Updater.Check(); },
+                i => i == 0 ? new List<string> { "install" } : null, ("install", "Omit to check only."));
         }
 
         // Multiplayer follows the cheat rules; alone it needs the sandbox or a run without achievements.

@@ -70,6 +70,7 @@ namespace CasPrepared
                 Delivery.Tick();
                 RuleEditor.Tick();
                 Interop.LoadoutInterop.LogChanges();
+                Updater.Tick();
             }
             catch (Exception e)
             {
@@ -91,6 +92,7 @@ namespace CasPrepared
                 MenuKey.OnGui();
                 HudIcon.Draw();
                 LoadoutUI.Draw();
+                Updater.DrawNotice();
             }
             catch (Exception e)
             {

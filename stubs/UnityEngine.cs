@@ -872,8 +872,8 @@ namespace UnityEngine
 
 namespace UnityEngine.Networking
 {
-    // Requests go out through System.Net.Http; SendWebRequest starts the request and isDone turns
-    // true when it has finished.
+    // Requests go out through System.Net.Http. The host's frames don't keep real time, so
+    // SendWebRequest waits for the answer and isDone is true from the next frame on.
     public class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
@@ -900,7 +900,8 @@ namespace UnityEngine.Networking
         public void SetRequestHeader(string name, string value) => _headers[name] = value;
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            _task = Run();
+            _task = System.Threading.Tasks.Task.Run(Run);
+            _task.Wait();
             return new UnityWebRequestAsyncOperation(this);
         }
         private async System.Threading.Tasks.Task Run()

@@ -23,9 +23,10 @@ namespace CasPrepared.Tests
             Paths.GameRootPath = Directory.CreateTempSubdirectory().FullName;
             Console = new GameObject("Console").AddComponent<ConsoleScript>();
             GameContent.Load();
-            // Starter Kits stands in the chainloader's table before the plug-in starts, as when
-            // both are installed; the plug-in reads that table once.
+            // Starter Kits and Daily Seeds stand in the chainloader's table before the plug-in
+            // starts, as when they are installed; the plug-in looks each up once.
             BepInEx.Bootstrap.Chainloader.PluginInfos[Interop.LoadoutInterop.StarterKitsGuid] = new PluginInfo { Metadata = new BepInPlugin(Interop.LoadoutInterop.StarterKitsGuid, "Starter Kits", "1.2.0") };
+            new GameObject("Daily Seeds").AddComponent<DailySeeds.DailySeedsPlugin>();
             new GameObject(typeof(Plugin).FullName).AddComponent<Plugin>();
         }
 
