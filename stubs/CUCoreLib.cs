@@ -188,15 +188,15 @@ namespace CUCoreLib.Registries
 
         private static void Rows()
         {
+            var culture = System.Globalization.CultureInfo.InvariantCulture;
             foreach (ModOptionDefinition d in ModOptionsRegistry.Options)
             {
                 Setting setting = Settings.Get<Setting>(d.Id);
-                string shown = Convert.ToString(setting.Value, System.Globalization.CultureInfo.InvariantCulture);
+                string shown = Convert.ToString(setting.Value, culture);
                 GUILayout.Label(d.Label);
                 GUI.SetNextControlName(d.Id);
                 string typed = GUILayout.TextField(shown);
                 if (typed == shown) continue;
-                var culture = System.Globalization.CultureInfo.InvariantCulture;
                 if (d.Kind == "bool" && bool.TryParse(typed, out bool b)) setting.SetValue(b);
                 else if ((d.Kind == "int" || d.Kind == "dropdown") && int.TryParse(typed, out int i)) setting.SetValue((int)Mathf.Clamp(i, d.Min, d.Max));
                 else if (d.Kind == "float" && float.TryParse(typed, System.Globalization.NumberStyles.Float, culture, out float f)) setting.SetValue(Mathf.Clamp(f, d.Min, d.Max));

@@ -620,8 +620,8 @@ namespace UnityEngine
         private static string _nextName;
         private static string _focused = "";
         private static int _indent;
-        internal static readonly List<Rect> Blanks = new List<Rect>();
-        internal static int BlankHit = -1;
+        internal static readonly List<Rect> Buttons = new List<Rect>();
+        internal static int ButtonHit = -1;
 
         internal static string Indent => new string(' ', _indent * 2);
         internal static void Record(string line) => Engine.Screen.Add(Indent + line + (enabled ? "" : " (disabled)"));
@@ -659,8 +659,8 @@ namespace UnityEngine
         {
             if (string.IsNullOrEmpty(Text(c))) return;
             Record(Text(c));
-            int under = Text(c) == Engine.PendingClick ? Blanks.FindLastIndex(b => b.Contains(r.center)) : -1;
-            if (under >= 0 && BlankHit < 0) BlankHit = under;
+            int under = Text(c) == Engine.PendingClick ? Buttons.FindLastIndex(b => b.Contains(r.center)) : -1;
+            if (under >= 0 && ButtonHit < 0) ButtonHit = under;
         }
         public static void Box(Rect r, string text) => Box(r, new GUIContent(text), skin.box);
         public static void Box(Rect r, string text, GUIStyle style) => Box(r, new GUIContent(text), style);
@@ -671,11 +671,11 @@ namespace UnityEngine
         public static bool Button(Rect r, GUIContent c, GUIStyle style)
         {
             // A button without a label (an icon, a row) is shown and clicked by its number.
-            Blanks.Add(r);
-            string label = Text(c) != "" ? Text(c) : "#" + Blanks.Count;
+            Buttons.Add(r);
+            string label = Text(c) != "" ? Text(c) : "#" + Buttons.Count;
             Record($"[{label}]");
-            if (Text(c) != "" || Blanks.Count - 1 != BlankHit) return Clicked(label);
-            BlankHit = -1;
+            if (Text(c) != "" || Buttons.Count - 1 != ButtonHit) return Clicked(label);
+            ButtonHit = -1;
             return Clicked(Engine.PendingClick);
         }
         public static bool Toggle(Rect r, bool value, string text) => Toggle(r, value, new GUIContent(text), skin.toggle);
@@ -851,7 +851,7 @@ namespace UnityEngine
             Gui(new Event { type = EventType.Repaint }, record: true);
             Input.Down.Clear();
             PendingClick = PendingText = null;
-            GUI.BlankHit = -1;
+            GUI.ButtonHit = -1;
         }
 
         private static void Gui(Event e, bool record)
@@ -859,7 +859,7 @@ namespace UnityEngine
             List<string> saved = record ? null : Screen.ToList();
             e.mousePosition = new Vector2(Input.mousePosition.x, UnityEngine.Screen.height - Input.mousePosition.y);
             Event.current = e;
-            GUI.Blanks.Clear();
+            GUI.Buttons.Clear();
             foreach (MonoBehaviour b in Components().OfType<MonoBehaviour>().Where(b => b.enabled)) Call(b, "OnGUI");
             if (!record)
             {
