@@ -11,7 +11,14 @@
  *   tab casprep se    press Tab in the console after that text: its hint, completions and the line
  *   run               start a run: a world, and the local player (the host) spawned in it
  *   run client        the same, with the local player a client whose requests cross the network
+ *   run quickstart 3  a run that starts on that depth, as the game's quickstart does
+ *   run sandbox       the sandbox: offline, with a sandbox course running
+ *   layer 2           go down to that depth (WorldGeneration's biomeDepth), then a frame
+ *   save              write the world's depth and each save provider's data to save.json in the
+ *                     game folder
+ *   load              start a new run loaded from save.json, as the game loads a run
  *   screen            print the controls drawn in the last frame, then each container in the world
+ *                     with each item's condition (and when it got wet)
  *   # ...             a comment
  *   anything else     a line typed into the game console, such as "casprep help"
  * Patchers in BepInEx/patchers run first, as BepInEx's preloader runs them.
@@ -22,6 +29,8 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx;
+using CUCoreLib.Registries;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 
 Paths.GameRootPath = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "casprep-game");
@@ -39,7 +48,7 @@ foreach (Type type in plugin.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAss
     new GameObject(type.FullName).AddComponent(type);
 
 Engine.Frame();
-string line;
+string save = Path.Combine(Paths.GameRootPath, "save.json"), line;
 while ((line = Console.ReadLine()) != null)
 {
     string typed = line.TrimStart();
@@ -57,9 +66,24 @@ while ((line = Console.ReadLine()) != null)
         case "screen":
             Engine.Screen.ForEach(Console.WriteLine);
             foreach (Container c in UnityEngine.Object.FindObjectsOfType<Container>())
-                Console.WriteLine($"{c.gameObject.name} at {c.transform.position}: {string.Join(", ", c.items.Select(i => i.Name))}");
+                Console.WriteLine($"{c.gameObject.name} at {c.transform.position}: {string.Join(", ", c.items.Select(i => $"{i.Name} {i.condition * 100:0}%" + (i.wetTime > 0 ? $" wet at {i.wetTime:0.0}s" : "")))}");
             break;
-        case "run": GameContent.StartRun(rest == "client"); Engine.Frame(); break;
+        case "layer": WorldGeneration.world.biomeDepth = int.Parse(rest); Engine.Frame(); break;
+        case "save": File.WriteAllText(save, new JObject { ["biomeDepth"] = WorldGeneration.world.biomeDepth, ["providers"] = SaveRegistry.CaptureAll() }.ToString()); break;
+        case "load": case "run":
+            SaveSystem.loadedRun = word == "load";
+            TutorialHandler.main = null;
+            GameContent.StartRun(rest == "client");
+            if (rest.StartsWith("quickstart")) WorldGeneration.world.debugStartDepth = WorldGeneration.world.biomeDepth = int.Parse(rest.Substring(10));
+            if (rest == "sandbox") { Together.Net.IsRunning = false; (TutorialHandler.main = new GameObject("Tutorial").AddComponent<TutorialHandler>()).activeCourse = new SandboxCourse(); }
+            if (word == "load")
+            {
+                var saved = JObject.Parse(File.ReadAllText(save));
+                WorldGeneration.world.biomeDepth = saved.Value<int>("biomeDepth");
+                SaveRegistry.RestoreAll((JObject)saved["providers"]);
+            }
+            Engine.Frame();
+            break;
         default: console.Submit(line); Engine.Frame(); break;
     }
 }
