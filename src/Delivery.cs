@@ -223,11 +223,12 @@ namespace CasPrepared
                 var pos = new Vector2(p.Value<float>("x"), p.Value<float>("y"));
                 bool repeat = p.Value<bool>("repeat");
                 int specimen = p.Value<int>("id");
-                // A message without an owner counts as unowned (-1), so no spoken line is shown.
+                // A message without an owner counts as unowned (-1), so the spoken line is shown to
+                // everyone, as Send shows it on the host.
                 long owner = p.Value<long?>("owner") ?? -1;
-                // The line text is built only on the owning client, and LineText checks the index
-                // range.
-                string text = owner >= 0 && IsLocalPlayer((uint)owner)
+                // The line text is built only on the owning client, or on every client for an
+                // unowned drop, and LineText checks the index range.
+                string text = owner < 0 || IsLocalPlayer((uint)owner)
                     ? LineText(repeat, p.Value<int>("line"), specimen)
                     : null;
                 Color? color = null;

@@ -390,7 +390,9 @@ namespace CasPrepared
             if (_settledSince < 0f)
             {
                 _settledSince = now;
-                _nextPoll = 0f; // poll as soon as the body has been still long enough
+                // Poll as soon as the body has been still long enough, unless the host lacks the
+                // mod and keeps its quiet keep-alive interval.
+                if (!HostLacksMod) _nextPoll = 0f;
             }
         }
 

@@ -116,7 +116,7 @@ internal static class LoadoutServer
 
     /// <summary>
     /// Starts at -1 so the first tick after a reset always takes the current layer; any connected
-    /// window open at that moment is expired.
+    /// window of another layer open at that moment is expired.
     /// </summary>
     private static int _layer = -1;
     private static int CurrentLayer => LayerCount.Total;
@@ -144,9 +144,10 @@ internal static class LoadoutServer
         if (!WorldGeneration.world.generatingWorld && _layer != CurrentLayer)
         {
             _layer = CurrentLayer;
-            // Players who are away keep their window until they return.
+            // Players who are away keep their window until they return, and a window already
+            // opened on this layer stays open.
             foreach (var key in PendingByKey
-                .Where(p => !p.Value.Away)
+                .Where(p => !p.Value.Away && p.Value.Layer != CurrentLayer)
                 .Select(p => p.Key).ToList())
                 Expire(key, key, "went to another layer");
         }
@@ -239,7 +240,7 @@ internal static class LoadoutServer
 
         // A repeat purchase can be made on another layer, so the player is not expected to be within
         // MaxDistance of wherever they re-joined. Only an ordinary window's origin still applies.
-        if (pending.Layer != CurrentLayer || Vector2.Distance(here, pending.Origin) > RunRules.Get<float>(ModConfig.MaxDistance))
+        if (pending.Layer != CurrentLayer)
             pending.Origin = here;
 
         // The window now belongs to the current layer, so a later layer change in Tick closes it

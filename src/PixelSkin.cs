@@ -289,8 +289,8 @@ namespace CasPrepared
             float aspect = r.width / Mathf.Max(1f, r.height);
             Rect dest = rect;
             // Example: a 32x16 sprite in a 40x40 rect has aspect 2, so it draws 40x20 with 10
-            // pixels above it.
-            if (aspect > 1f) { dest.height = rect.width / aspect; dest.y += (rect.height - dest.height) / 2f; }
+            // pixels above it. A sprite wider than the rect fits its width, others its height.
+            if (aspect > rect.width / Mathf.Max(1f, rect.height)) { dest.height = rect.width / aspect; dest.y += (rect.height - dest.height) / 2f; }
             else { dest.width = rect.height * aspect; dest.x += (rect.width - dest.width) / 2f; }
 
             GUI.DrawTextureWithTexCoords(dest, tex, uv);

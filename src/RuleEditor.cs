@@ -409,6 +409,9 @@ namespace CasPrepared
 
         static void Add(CatalogEntry entry)
         {
+            // The field still holds another entry's price when the add icon of a list row is
+            // clicked, so that add starts from an empty field.
+            if (_priceFor != entry.Id) _priceText = string.Empty;
             // Selecting first keeps the entry in the right panel after it is added.
             Select(entry);
             // An empty price is accepted only when a trader sells the item. With VanillaValue 0

@@ -104,7 +104,7 @@ internal static class SettingsMenu
         // config value of 12.6 shows as 13, and a menu value of 13 is written back as 13.0.
         string id = Prefix + key;
         ModOptionsRegistry.Register(ModOptionDefinition.Int(id, label, description, Tab, Mathf.Clamp(Mathf.RoundToInt(entry.Value), min, max), min, max,
-            v => FromMenu(id, entry, v, true)).LocalOnly());
+            v => FromMenu(id, entry, v, true, Mathf.RoundToInt(entry.Value))).LocalOnly());
         entry.SettingChanged += (_, _) => ToMenu(id, Mathf.RoundToInt(entry.Value));
     }
 
@@ -131,7 +131,7 @@ internal static class SettingsMenu
         // The index clamp keeps an enum value outside the choices from pointing past the list: a
         // value of 7 with four choices shows as the last choice.
         ModOptionDefinition definition = ModOptionDefinition.Dropdown(id, label, description, Tab,
-            Mathf.Clamp(Convert.ToInt32(entry.Value), 0, choices.Length - 1), choices, v => FromMenu(id, entry, (TEnum) Enum.ToObject(typeof(TEnum), v), lockable));
+            Mathf.Clamp(Convert.ToInt32(entry.Value), 0, choices.Length - 1), choices, v => FromMenu(id, entry, (TEnum) Enum.ToObject(typeof(TEnum), v), lockable, Convert.ToInt32(entry.Value)));
         ModOptionsRegistry.Register(definition.LocalOnly());
         entry.SettingChanged += (_, _) => ToMenu(id, Convert.ToInt32(entry.Value));
     }
@@ -146,7 +146,8 @@ internal static class SettingsMenu
         entry.SettingChanged += (_, _) => ToMenu(id, entry.Value);
     }
 
-    private static void FromMenu<T>(string id, ConfigEntry<T> entry, T value, bool lockable)
+    // rowValue is the entry's value as the row holds it, for rows that hold another type.
+    private static void FromMenu<T>(string id, ConfigEntry<T> entry, T value, bool lockable, object rowValue = null)
     {
         // Ignores calls made while ToMenu sets a row, and menu reports that already match the
         // entry.
@@ -158,7 +159,7 @@ internal static class SettingsMenu
         {
             // Puts the row back to the entry's value. This is not blocked, because _syncing is
             // false here.
-            ToMenu(id, entry.Value);
+            ToMenu(id, rowValue ?? entry.Value);
             Alert(locked);
             return;
         }

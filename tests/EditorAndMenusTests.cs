@@ -30,6 +30,10 @@ namespace CasPrepared.Tests
             Game.Enter("casprep_rule_price", "75");
             Game.Click("SET");
             Assert.Contains("\"medkit\": 75.0", File.ReadAllText(ItemRulesStore.FilePath));
+            // The add icon of another, unlisted item leaves the price field of the last one alone.
+            Game.Click("Not sold");
+            Game.ClickIcon("[Not sold]", 1);
+            Assert.True(ItemRulesStore.Local.IsAdded("keycard") && !ItemRulesStore.Local.TryGetPrice("keycard", out _));
 
             Game.Click("HIDE ALL");
             Assert.False(ItemRulesStore.Local.HideAll);

@@ -58,6 +58,25 @@ namespace CasPrepared.Tests
         }
 
         [Fact]
+        public void WindowOpenedOnANewLayerBeforeTheNextTickStaysOpen()
+        {
+            var player = Game.Run();
+            ModConfig.RepeatEnabled.Value = true;
+            ModConfig.RepeatEveryLayers.Value = 1;
+            Game.Click("Bandage");
+            Game.Click("SPAWN");
+            WorldGeneration.world.generatingWorld = true;
+            WorldGeneration.world.biomeDepth = 1;
+            Game.Frames(60);
+            WorldGeneration.world.generatingWorld = false;
+            Engine.Output.Clear();
+            LoadoutServer.HandleLocal("casprepared.v3.status", player.playerId.id, new Newtonsoft.Json.Linq.JObject { ["ready"] = true });
+            Game.Frames(60);
+            Assert.Contains(Engine.Output, l => l.Contains("(repeat purchase)"));
+            Assert.DoesNotContain(Engine.Output, l => l.Contains("Loadout window closed for"));
+        }
+
+        [Fact]
         public void SavedRecordKeepsTheLoadoutTakenAfterLoading()
         {
             Game.Run();
