@@ -261,7 +261,7 @@ namespace CasPrepared
             var c = (Color)plr.playerColor;
             // Near-black colors, whose brightest channel is below 0.1, return null so the light
             // keeps its default color; (0.05, 0.08, 0.02) gives null.
-            return Mathf.Max(c.r, Mathf.Max(c.g, c.b)) < 0.1f ? (Color?)null : c;
+            return Mathf.Max(c.r, Mathf.Max(c.g, c.b)) < 0.1f ? null : c;
         }
 
         private static string[] Lines(bool repeat)

@@ -71,7 +71,7 @@ namespace CasPrepared
             // The scale is a whole number of at least 1, so the 32 px sprite stays pixel-aligned:
             // unit 16 gives 16*2.4/32 = 1.2, which rounds to 1 for a size of 48, and unit 30 gives
             // 2.25, which rounds to 2 for a size of 96.
-            float size = Mathf.Max(1, Mathf.RoundToInt(unit * 2.4f / 32f)) * SpriteSize * 1.5f;
+            float size = Mathf.Max(1, Mathf.RoundToInt(unit * 2.4f / SpriteSize)) * SpriteSize * 1.5f;
             float keyHeight = Mathf.Round(unit * 1.2f);
             float margin = Mathf.Round(unit * 0.8f);
 
@@ -91,7 +91,7 @@ namespace CasPrepared
             Color oldColor = GUI.color;
             try
             {
-                float px = size / 32f;
+                float px = size / SpriteSize;
                 GUI.color = new Color(0f, 0f, 0f, 0.45f);
                 // A translucent dark backing is inset by one sprite pixel (size/32) on each side.
                 GUI.DrawTexture(new Rect(rect.x + px, rect.y + px, size - 2f * px, size - 2f * px),

@@ -94,10 +94,10 @@ namespace CasPrepared
         /// <summary>Every item id the game defines (for the editor's add list).</summary>
         public static IEnumerable<string> AllItemIds =>
             Item.GlobalItems != null
-                ? Item.GlobalItems.Keys.Where(k => !string.IsNullOrEmpty(k) && k != "casprep_supplycrate")
+                ? Item.GlobalItems.Keys.Where(k => !string.IsNullOrEmpty(k) && k != SupplyCrate.ItemId)
                 : Enumerable.Empty<string>();
         /// <summary>True for real game items - the kit is usable but not purchasable as an item.</summary>
-        public static bool IsGameItem(string id) => id != null && id != "casprep_supplycrate" && Item.GlobalItems != null && Item.GlobalItems.ContainsKey(id);
+        public static bool IsGameItem(string id) => id != null && id != SupplyCrate.ItemId && Item.GlobalItems != null && Item.GlobalItems.ContainsKey(id);
         /// <summary>Item display name (game's fullName) with id fallback.</summary>
         public static string NameOf(string id)
             => id != null && Item.GlobalItems != null && Item.GlobalItems.TryGetValue(id, out var info) && info != null && !string.IsNullOrEmpty(info.fullName) ? info.fullName : id;
@@ -279,7 +279,7 @@ namespace CasPrepared
             {
                 string id = kvp.Key;
                 var info = kvp.Value;
-                if (info == null || string.IsNullOrEmpty(id) || id == "casprep_supplycrate")
+                if (info == null || string.IsNullOrEmpty(id) || id == SupplyCrate.ItemId)
                 {
                     continue;
                 }
@@ -305,16 +305,16 @@ namespace CasPrepared
                 {
                     continue;
                 }
-                var ammo2 = GetAmmo(id);
-                if (ammo2 != null && ammo2.itemType == AmmoScript.AmmoItemType.Magazine && ammo2.maxRounds > 0)
+                var magazine = GetAmmo(id);
+                if (magazine != null && magazine.itemType == AmmoScript.AmmoItemType.Magazine && magazine.maxRounds > 0)
                 {
                     // For example, a 30-round magazine worth 300 costs 10 per round; a 20-round
                     // magazine of the same ammo type worth 150 costs 7.5 and replaces it as the
                     // cheapest.
-                    float perRd = (float)value / ammo2.maxRounds;
-                    if (!perRound.TryGetValue(ammo2.ammoType, out float best) || perRd < best)
+                    float perRd = (float)value / magazine.maxRounds;
+                    if (!perRound.TryGetValue(magazine.ammoType, out float best) || perRd < best)
                     {
-                        perRound[ammo2.ammoType] = perRd;
+                        perRound[magazine.ammoType] = perRd;
                     }
                 }
                 list.Add(NewEntry(id, info, value));

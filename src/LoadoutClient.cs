@@ -10,10 +10,11 @@
  */
 using System.Collections.Generic;
 using System.Linq;
-using CasPrepared;
+using CasPrepared.Interop;
 using CUCoreLib.Networking;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using static CasPrepared.LoadoutProtocol;
 
 namespace CasPrepared
 {
@@ -131,14 +132,14 @@ namespace CasPrepared
         /// Reads as waiting while no status has arrived or the host sent no state.
         /// </summary>
         public static string State
-            => Status?.Value<string>("state") ?? "waiting";
+            => Status?.Value<string>(KeyState) ?? StateWaiting;
 
-        public static bool IsAvailable => State == "available";
+        public static bool IsAvailable => State == StateAvailable;
         /// <summary>
         /// Both finished states switch polling to the idle interval and make RestoreSelection drop
         /// a saved selection.
         /// </summary>
-        public static bool IsFinished => State == "used" || State == "expired";
+        public static bool IsFinished => State == StateUsed || State == StateExpired;
 
         /// <summary>True once the host has actually answered, as opposed to us
         /// polling blind.</summary>
@@ -147,7 +148,7 @@ namespace CasPrepared
         /// <summary>
         /// True when the host has turned the menu off.
         /// </summary>
-        public static bool IsDisabled => State == "disabled";
+        public static bool IsDisabled => State == StateDisabled;
 
         /// <summary>"casprepared", "starterkits" or "none" from the host's
         /// point of view.
@@ -158,12 +159,12 @@ namespace CasPrepared
             get
             {
                 // Without a status, the no-mod flag decides between none and pending.
-                if (!HasStatus) return HostLacksMod ? "none" : "pending";
+                if (!HasStatus) return HostLacksMod ? LoadoutInterop.ProviderNone : LoadoutInterop.ProviderPending;
 
-                var provider = Status.Value<string>("provider");
+                var provider = Status.Value<string>(KeyProvider);
                 // A status with no provider field is read as this mod's menu unless the host
                 // reports disabled.
-                return provider ?? (IsDisabled ? "none" : "casprepared");
+                return provider ?? (IsDisabled ? LoadoutInterop.ProviderNone : LoadoutInterop.ProviderCasPrepared);
             }
         }
 
@@ -176,7 +177,7 @@ namespace CasPrepared
                 // Before any answer the result follows HostLacksMod: false while still waiting,
                 // true once the host is judged to lack the mod.
                 if (!HasStatus) return HostLacksMod;
-                return Status.Value<bool?>("skPhysical") ?? true;
+                return Status.Value<bool?>(KeySkPhysical) ?? true;
             }
         }
 
@@ -184,30 +185,30 @@ namespace CasPrepared
         /// Chooses between the two disabled texts by whether the host reports the other kit
         /// provider.
         /// </summary>
-        private static string DisabledMessage => HostItemProvider == "starterkits" ? Text.HostStarterKits : Text.HostTurnedOff;
+        private static string DisabledMessage => HostItemProvider == LoadoutInterop.ProviderStarterKits ? Text.HostStarterKits : Text.HostTurnedOff;
 
-        public static int Budget => Status?.Value<int?>("budget") ?? 0;
-        public static bool IsRepeat => Status?.Value<bool?>("repeat") ?? false;
-        public static int NextLayer => Status?.Value<int?>("nextLayer") ?? 0;
-        public static float Multiplier => Status?.Value<float?>("mult") ?? 1f;
+        public static int Budget => Status?.Value<int?>(KeyBudget) ?? 0;
+        public static bool IsRepeat => Status?.Value<bool?>(KeyRepeat) ?? false;
+        public static int NextLayer => Status?.Value<int?>(KeyNextLayer) ?? 0;
+        public static float Multiplier => Status?.Value<float?>(KeyMultiplier) ?? 1f;
         /// <summary>
         /// Used when the status omits a limit: 50 per item here and 200 in total below.
         /// </summary>
-        public static int HostMaxPerItem => Status?.Value<int?>("maxPerItem") ?? 50;
-        public static int HostMaxTotalItems => Status?.Value<int?>("maxTotalItems") ?? 200;
-        public static float MaxDistance => Status?.Value<float?>("maxDistance") ?? 0f;
-        public static float Distance => Status?.Value<float?>("distance") ?? 0f;
+        public static int HostMaxPerItem => Status?.Value<int?>(KeyMaxPerItem) ?? LoadoutCatalog.DefaultMaxPerItem;
+        public static int HostMaxTotalItems => Status?.Value<int?>(KeyMaxTotalItems) ?? LoadoutCatalog.DefaultMaxTotalItems;
+        public static float MaxDistance => Status?.Value<float?>(KeyMaxDistance) ?? 0f;
+        public static float Distance => Status?.Value<float?>(KeyDistance) ?? 0f;
 
         /// <summary>
         /// A missing remaining field reads as 0, which still counts as a time limit; only a
         /// negative value from the host means none.
         /// </summary>
-        public static bool HasTimeLimit => (Status?.Value<float?>("remaining") ?? 0f) >= 0f;
+        public static bool HasTimeLimit => (Status?.Value<float?>(KeyRemaining) ?? 0f) >= 0f;
 
         /// <summary>What is actually on screen, which is what matters: the status
         /// it ticks down from was received a fraction of a second ago.</summary>
         public static float RemainingSeconds
-            => Mathf.Max(0f, (Status?.Value<float?>("remaining") ?? 0f)
+            => Mathf.Max(0f, (Status?.Value<float?>(KeyRemaining) ?? 0f)
                               - (Time.realtimeSinceStartup - StatusReceivedAt));
 
         /// <summary>Called once per frame. No-op when not in a session.</summary>
@@ -333,8 +334,8 @@ namespace CasPrepared
             // messages take over.
             Alert(HostLacksMod && !HasStatus ? Text.F(Text.HostNoMod, "1.4.0")
                 : IsDisabled ? DisabledMessage
-                : State == "used" ? (NextLayer > 0 ? Text.AlreadyTaken : Text.AlreadyTakenCampaign) + next
-                : State == "expired" ? Text.WindowHasClosed + next
+                : State == StateUsed ? (NextLayer > 0 ? Text.AlreadyTaken : Text.AlreadyTakenCampaign) + next
+                : State == StateExpired ? Text.WindowHasClosed + next
                 : Text.NotAvailableYet);
         }
 
@@ -347,15 +348,15 @@ namespace CasPrepared
 
             var body = new JObject
             {
-                ["ready"] = true,
+                [KeyReady] = true,
                 // The hosted server already has its own, and asks nobody about it.
-                ["rulesHash"] = Together.Net.IsServer ? RunRules.Items.Hash : _remoteRulesHash,
-                ["specimen"] = WoundView.specimenId
+                [KeyRulesHash] = Together.Net.IsServer ? RunRules.Items.Hash : _remoteRulesHash,
+                [KeySpecimen] = WoundView.specimenId
             };
 
             // A failed send clears the flag at once instead of waiting for the timeout, so it is
             // not counted as a missed reply.
-            if (!Send("casprepared.v3.status", body, OnStatus))
+            if (!Send(StatusChannel, body, OnStatus))
                 _statusInFlight = false;
         }
 
@@ -414,13 +415,13 @@ namespace CasPrepared
 
             var body = new JObject
             {
-                ["items"] = items,
-                ["specimen"] = WoundView.specimenId
+                [KeyItems] = items,
+                [KeySpecimen] = WoundView.specimenId
             };
 
             // A hosted server answers inside Send, so OnBuy has already run by the time Send
             // returns true.
-            if (!Send("casprepared.v3.buy", body, OnBuy))
+            if (!Send(BuyChannel, body, OnBuy))
             {
                 BuyInFlight = false;
                 LoadoutUI.SetMessage(Text.HostUnreachable);
@@ -497,30 +498,30 @@ namespace CasPrepared
 
             // BuyInFlight is already cleared, so a status that ends the window may close the menu
             // and alert before the result is read.
-            if (msg["status"] is JObject status)
+            if (msg[KeyStatus] is JObject status)
                 ApplyStatus(status);
 
-            if (msg.Value<bool?>("ok") == true)
+            if (msg.Value<bool?>(KeyOk) == true)
             {
                 LoadoutUI.Close();
                 LoadoutUI.ClearSelection();
 
                 // When the host reports a delivery, no alert is shown here.
-                if (msg.Value<bool?>("delivery") != true)
+                if (msg.Value<bool?>(KeyDelivery) != true)
                     Alert(Text.Delivered);
             }
             else
-                LoadoutUI.SetMessage(msg.Value<string>("error") ?? Text.PurchaseFailed);
+                LoadoutUI.SetMessage(msg.Value<string>(KeyError) ?? Text.PurchaseFailed);
         }
 
         private static void ApplyStatus(JObject status)
         {
             // Singleplayer and a hosted server keep their own rules; a client takes
             // a copy from the host.
-            if (!Together.Net.IsServer && status["rules"] is JObject rules)
+            if (!Together.Net.IsServer && status[KeyRules] is JObject rules)
             {
                 // A missing hash is stored as empty and sent back with the next poll.
-                string hash = status.Value<string>("rulesHash") ?? string.Empty;
+                string hash = status.Value<string>(KeyRulesHash) ?? string.Empty;
                 RemoteRules.ReplaceWith(rules, hash);
                 _remoteRulesHash = hash;
 
@@ -540,7 +541,7 @@ namespace CasPrepared
                 // opens the menu.
                 if (IsRepeat)
                 {
-                    int layer = status.Value<int?>("layer") ?? 0;
+                    int layer = status.Value<int?>(KeyLayer) ?? 0;
                     Alert(Text.F(Text.RepeatAvailable, layer, ModConfig.MenuKey.Value, Budget));
                 }
                 else
@@ -549,7 +550,7 @@ namespace CasPrepared
                     Alert(Text.F(Text.MenuAvailable, ModConfig.MenuKey.Value));
                 }
             }
-            else if (State == "used" && status.Value<string>("reason") == "quickstart"
+            else if (State == StateUsed && status.Value<string>(KeyReason) == ReasonQuickstart
                   && !_quickstartAlerted)
             {
                 // Only for the quickstart kit. Someone who spent their own
@@ -563,8 +564,8 @@ namespace CasPrepared
                 // decides what the player sees.
                 LoadoutUI.Close();
 
-                string reason = status.Value<string>("reason");
-                if (State == "expired")
+                string reason = status.Value<string>(KeyReason);
+                if (State == StateExpired)
                     Alert(string.IsNullOrEmpty(reason) ? Text.WindowClosed : Text.F(Text.WindowClosedReason, Text.Reason(reason)));
                 else if (IsDisabled)
                     Alert(DisabledMessage);
@@ -579,9 +580,9 @@ namespace CasPrepared
         {
             var payload = new JObject();
             // A blank or whitespace target is left out of the payload.
-            if (!string.IsNullOrWhiteSpace(target)) payload["target"] = target.Trim();
+            if (!string.IsNullOrWhiteSpace(target)) payload[KeyTarget] = target.Trim();
 
-            if (!Send("casprepared.v3.give", payload, OnGive))
+            if (!Send(GiveChannel, payload, OnGive))
                 Log("Could not reach the host.");
         }
 
@@ -589,15 +590,15 @@ namespace CasPrepared
         {
             if (!(response is JObject msg)) return;
 
-            if (msg.Value<bool?>("ok") == true)
+            if (msg.Value<bool?>(KeyOk) == true)
             {
-                Log(msg.Value<string>("message") ?? "Loadout menu granted.");
+                Log(msg.Value<string>(KeyMessage) ?? "Loadout menu granted.");
                 _nextPoll = 0f; // pick up the new availability immediately
             }
             else
-                Log("GiveLoadout failed: " + (msg.Value<string>("error") ?? "unknown error"));
+                Log("GiveLoadout failed: " + (msg.Value<string>(KeyError) ?? "unknown error"));
 
-            if (msg["status"] is JObject status)
+            if (msg[KeyStatus] is JObject status)
                 ApplyStatus(status);
         }
 

@@ -561,7 +561,7 @@ namespace CasPrepared
 
             // The price is optional. Without one, the item needs a trader value above 0: with a
             // trader value of 40, "casprep additem x" adds it at 40, and with 0 it throws.
-            float? price = p.Length >= 2 ? ParsePrice(p[1]) : (float?)null;
+            float? price = p.Length >= 2 ? ParsePrice(p[1]) : null;
             int traderValue = LoadoutCatalog.TraderValueOf(id);
             if (price == null && traderValue <= 0)
                 throw new Exception("'" + id + "' has no trader price. Give one: casprep additem " + id + " <price>");

@@ -16,6 +16,7 @@ using CUCoreLib.Saving;
 using Newtonsoft.Json.Linq;
 using Together;
 using UnityEngine;
+using static CasPrepared.LoadoutProtocol;
 #nullable disable
 namespace CasPrepared;
 
@@ -49,7 +50,7 @@ internal static class LoadoutServer
     /// </summary>
     private static void RememberSpecimen(ScavPlayer plr, JToken payload)
     {
-        var specimen = payload?.Value<int?>("specimen") ?? 0;
+        var specimen = payload?.Value<int?>(KeySpecimen) ?? 0;
         if (plr != null && specimen > 0)
             Specimens[KeyOf(plr)] = specimen;
     }
@@ -83,16 +84,16 @@ internal static class LoadoutServer
         // Registered under a fixed key so that Capture and Restore find this data in every save.
         SaveRegistry.RegisterGlobalProvider("casprepared.players", new PlayersSaveProvider());
 
-        MultiplayerBridge.RegisterServerHandler("casprepared.v3.status",
+        MultiplayerBridge.RegisterServerHandler(StatusChannel,
             (sender, payload) => HandleStatus(sender, payload));
 
-        MultiplayerBridge.RegisterServerHandler("casprepared.v3.buy",
+        MultiplayerBridge.RegisterServerHandler(BuyChannel,
             (sender, payload) => HandleBuy(sender, payload));
 
         // Crates need the same message on both sides to spawn and to open.
         SupplyCrateBehaviour.RegisterNetwork();
 
-        MultiplayerBridge.RegisterServerHandler("casprepared.v3.give",
+        MultiplayerBridge.RegisterServerHandler(GiveChannel,
             (sender, payload) => HandleGive(sender, payload, false));
     }
 
@@ -107,8 +108,8 @@ internal static class LoadoutServer
     /// </summary>
     public static JToken HandleLocal(string channel, uint sender, JToken payload) => channel switch
     {
-        "casprepared.v3.buy" => HandleBuy(sender, payload),
-        "casprepared.v3.give" => HandleGive(sender, payload, true),
+        BuyChannel => HandleBuy(sender, payload),
+        GiveChannel => HandleGive(sender, payload, true),
         _ => HandleStatus(sender, payload)
     };
 
@@ -338,27 +339,27 @@ internal static class LoadoutServer
         // changes it.
         var status = new JObject
         {
-            ["budget"] = RunRules.Get<int>(ModConfig.Budget),
-            ["mult"] = RunRules.Get<float>(ModConfig.PriceMultiplier),
-            ["maxDistance"] = RunRules.Get<float>(ModConfig.MaxDistance),
-            ["provider"] = CasPrepared.Interop.LoadoutInterop.LocalItemProvider,
-            ["skPhysical"] = RunRules.Get<bool>(ModConfig.AllowStarterKitsPhysical),
-            ["layer"] = LayerCount.Number(CurrentLayer),
-            ["state"] = "waiting"
+            [KeyBudget] = RunRules.Get<int>(ModConfig.Budget),
+            [KeyMultiplier] = RunRules.Get<float>(ModConfig.PriceMultiplier),
+            [KeyMaxDistance] = RunRules.Get<float>(ModConfig.MaxDistance),
+            [KeyProvider] = CasPrepared.Interop.LoadoutInterop.LocalItemProvider,
+            [KeySkPhysical] = RunRules.Get<bool>(ModConfig.AllowStarterKitsPhysical),
+            [KeyLayer] = LayerCount.Number(CurrentLayer),
+            [KeyState] = StateWaiting
         };
 
         if (RunRules.Active)
         {
             // Only meaningful when a Ruleset declared the bounds.
-            status["maxPerItem"] = RunRules.MaxPerItem;
-            status["maxTotalItems"] = RunRules.MaxTotalItems;
+            status[KeyMaxPerItem] = RunRules.MaxPerItem;
+            status[KeyMaxTotalItems] = RunRules.MaxTotalItems;
         }
 
         // Checked before the player, so a disabled host answers "disabled" even to an unknown
         // sender.
         if (!Enabled)
         {
-            status["state"] = "disabled";
+            status[KeyState] = StateDisabled;
             return status;
         }
 
@@ -377,18 +378,18 @@ internal static class LoadoutServer
             if (reason != null)
             {
                 Expire(key, plr.playerName, reason);
-                status["state"] = "expired";
-                status["reason"] = reason;
+                status[KeyState] = StateExpired;
+                status[KeyReason] = reason;
                 AddNextLayer(status, CurrentLayer);
                 return status;
             }
 
-            status["state"] = "available";
+            status[KeyState] = StateAvailable;
             // Replaces the base budget set above when this window is a repeat purchase.
-            status["budget"] = BudgetOf(pending.Repeat);
-            status["repeat"] = pending.Repeat;
-            status["remaining"] = remaining;
-            status["distance"] = distance;
+            status[KeyBudget] = BudgetOf(pending.Repeat);
+            status[KeyRepeat] = pending.Repeat;
+            status[KeyRemaining] = remaining;
+            status[KeyDistance] = distance;
             return status;
         }
 
@@ -396,10 +397,10 @@ internal static class LoadoutServer
         // report will open a new window.
         if (Records.TryGetValue(key, out var record) && OfferFor(key, CurrentLayer) == Offer.None)
         {
-            status["state"] = record.State == RecordState.Used ? "used" : "expired";
+            status[KeyState] = record.State == RecordState.Used ? StateUsed : StateExpired;
             // The quickstart reason shows only on the layer where the crate was given.
             if (record.Quickstart && record.Layer == CurrentLayer)
-                status["reason"] = "quickstart";
+                status[KeyReason] = ReasonQuickstart;
             // Counts from the later of the record's layer and the current one, so the next layer
             // shown is never behind the player.
             AddNextLayer(status, Math.Max(record.Layer, CurrentLayer));
@@ -412,7 +413,7 @@ internal static class LoadoutServer
     {
         // A negative result means there is no next repeat layer, and nextLayer is left out.
         var next = NextRepeatLayer(fromLayer);
-        if (next >= 0) status["nextLayer"] = LayerCount.Number(next);
+        if (next >= 0) status[KeyNextLayer] = LayerCount.Number(next);
     }
 
     private static JToken HandleStatus(uint sender, JToken payload)
@@ -424,18 +425,18 @@ internal static class LoadoutServer
 
         // The window is opened before the status is built, so this reply already shows it as
         // available.
-        if (payload?.Value<bool?>("ready") == true)
+        if (payload?.Value<bool?>(KeyReady) == true)
             TryOpenWindow(plr);
 
         var status = BuildStatus(plr);
 
         // The client caches the item catalog and only re-requests it if the hash changes.
         var items = RunRules.Items;
-        status["rulesHash"] = items.Hash;
+        status[KeyRulesHash] = items.Hash;
         // A client that sends no hash, or a stale one, gets the full item list. A matching hash
         // gets only rulesHash back.
-        var known = payload?.Value<string>("rulesHash");
-        if (known != items.Hash) status["rules"] = items.ToJson();
+        var known = payload?.Value<string>(KeyRulesHash);
+        if (known != items.Hash) status[KeyRules] = items.ToJson();
 
         return status;
     }
@@ -556,10 +557,10 @@ internal static class LoadoutServer
             var error = TryBuy(plr, payload);
             return new JObject
             {
-                ["ok"] = error == null,
-                ["error"] = error,
-                ["delivery"] = Delivery.Enabled,
-                ["status"] = BuildStatus(plr)
+                [KeyOk] = error == null,
+                [KeyError] = error,
+                [KeyDelivery] = Delivery.Enabled,
+                [KeyStatus] = BuildStatus(plr)
             };
         }
         catch (Exception ex)
@@ -567,9 +568,9 @@ internal static class LoadoutServer
             Plugin.Logger.LogError($"Loadout purchase failed: {ex}");
             return new JObject
             {
-                ["ok"] = false,
-                ["error"] = "Host error while spawning the loadout.",
-                ["status"] = BuildStatus(plr)
+                [KeyOk] = false,
+                [KeyError] = "Host error while spawning the loadout.",
+                [KeyStatus] = BuildStatus(plr)
             };
         }
     }
@@ -612,7 +613,7 @@ internal static class LoadoutServer
         var budget = BudgetOf(pending.Repeat);
 
         // The items must be a non-empty JSON object that maps item ids to amounts.
-        if (payload?["items"] is not JObject items || !items.HasValues)
+        if (payload?[KeyItems] is not JObject items || !items.HasValues)
             return "Nothing selected.";
 
         var selection = new List<KeyValuePair<string, int>>();
@@ -682,7 +683,7 @@ internal static class LoadoutServer
         try
         {
             // A null or missing target means the requester grants themself.
-            error = TryGive(requester, payload?.Value<string>("target"), fromHost, out message);
+            error = TryGive(requester, payload?.Value<string>(KeyTarget), fromHost, out message);
         }
         catch (Exception ex)
         {
@@ -692,10 +693,10 @@ internal static class LoadoutServer
 
         return new JObject
         {
-            ["ok"] = error == null,
-            ["error"] = error,
-            ["message"] = message,
-            ["status"] = BuildStatus(requester)
+            [KeyOk] = error == null,
+            [KeyError] = error,
+            [KeyMessage] = message,
+            [KeyStatus] = BuildStatus(requester)
         };
     }
 

@@ -498,12 +498,12 @@ namespace CasPrepared
 			GUILayout.BeginVertical(PixelSkin.Panel, GUILayout.ExpandWidth(true), GUILayout.ExpandHeight(true));
 
 			GUILayout.BeginHorizontal();
-			string count_text = count + " / " + LoadoutCatalog.MaxTotalItems;
+			string countText = count + " / " + LoadoutCatalog.MaxTotalItems;
 			// Room for the header is what remains after the Clear button, the measured count text
 			// and 16 pixels of slack.
-			float header_room = RightPanelWidth(u) - PixelSkin.Panel.padding.horizontal - u * 4.5f - PixelSkin.TextWidth(PixelSkin.Label, count_text) - 16f;
-			PixelSkin.FitLabel(Text.SelectedHeader, PixelSkin.Muted, header_room, GUILayout.Height(u * 1.6f));
-			GUILayout.Label(count_text, PixelSkin.Label, GUILayout.Height(u * 1.6f));
+			float headerRoom = RightPanelWidth(u) - PixelSkin.Panel.padding.horizontal - u * 4.5f - PixelSkin.TextWidth(PixelSkin.Label, countText) - 16f;
+			PixelSkin.FitLabel(Text.SelectedHeader, PixelSkin.Muted, headerRoom, GUILayout.Height(u * 1.6f));
+			GUILayout.Label(countText, PixelSkin.Label, GUILayout.Height(u * 1.6f));
 			GUILayout.FlexibleSpace();
 			bool was = GUI.enabled;
 			// Clear is disabled when nothing is picked; the previous enabled state is restored, so
@@ -550,8 +550,8 @@ namespace CasPrepared
 
 		private static void DrawSelectedRow(Rect row, CatalogEntry entry, int amount, float mult, float u)
 		{
-			bool mouse_over = row.Contains(Event.current.mousePosition);
-			if (mouse_over) _hoveredNext = entry;
+			bool mouseOver = row.Contains(Event.current.mousePosition);
+			if (mouseOver) _hoveredNext = entry;
 
 			float gap = u * 0.3f;
 			float cell = row.height - 2f;
@@ -580,7 +580,7 @@ namespace CasPrepared
 
 			Rect icon = new Rect(row.x + gap, row.y + 2f, row.height - 4f, row.height - 4f);
 			PixelSkin.DrawSprite(icon, entry.Icon);
-			PixelSkin.MarqueeLabel(new Rect(icon.xMax + gap, row.y, cr.x - icon.xMax - gap * 2f, row.height), entry.Name, PixelSkin.ItemName, "s:" + entry.Id, mouse_over);
+			PixelSkin.MarqueeLabel(new Rect(icon.xMax + gap, row.y, cr.x - icon.xMax - gap * 2f, row.height), entry.Name, PixelSkin.ItemName, "s:" + entry.Id, mouseOver);
 		}
 
 		private static GUIStyle _countStyle;

@@ -502,7 +502,7 @@ namespace CasPrepared
             if (!float.TryParse(text.Replace(',', '.'), NumberStyles.Float, culture, out float value) || !ItemRules.IsValidPrice(value))
             {
                 // The message quotes the upper bound as 1000000.
-                Say(Text.F(Text.MsgPriceRange, 1000000f.ToString("0", culture)), error: true);
+                Say(Text.F(Text.MsgPriceRange, ItemRules.MaxPrice.ToString("0", culture)), error: true);
                 return false;
             }
             price = value;

@@ -42,8 +42,8 @@ internal static class RunRules
         /// Used when the text sets no maxPerItem or maxTotalItems. They equal the upper bounds
         /// Parse accepts for these two fields.
         /// </summary>
-        public int MaxPerItem = 50;
-        public int MaxTotalItems = 200;
+        public int MaxPerItem = LoadoutCatalog.DefaultMaxPerItem;
+        public int MaxTotalItems = LoadoutCatalog.DefaultMaxTotalItems;
     }
 
     /// <summary>
@@ -140,7 +140,7 @@ internal static class RunRules
             // A client in a running session reports the caps the host sent, whether or not rules
             // are set locally.
             if (Together.Net.IsRunning && !Together.Net.IsServer) return LoadoutClient.HostMaxPerItem;
-            return Current != null ? Current.MaxPerItem : 50;
+            return Current != null ? Current.MaxPerItem : LoadoutCatalog.DefaultMaxPerItem;
         }
     }
 
@@ -149,7 +149,7 @@ internal static class RunRules
         get
         {
             if (Together.Net.IsRunning && !Together.Net.IsServer) return LoadoutClient.HostMaxTotalItems;
-            return Current != null ? Current.MaxTotalItems : 200;
+            return Current != null ? Current.MaxTotalItems : LoadoutCatalog.DefaultMaxTotalItems;
         }
     }
 
@@ -208,9 +208,9 @@ internal static class RunRules
                                   + (rules.Items.HideAll ? " (only these items)" : string.Empty) + ".");
             return true;
         }
-        catch (Exception error2)
+        catch (Exception ex)
         {
-            error = error2.Message;
+            error = ex.Message;
             Plugin.Logger.LogWarning("Run rules refused: " + error);
             return false;
         }
@@ -261,7 +261,7 @@ internal static class RunRules
         // A missing version stays 0 and fails the check after the loop. A missing provider means
         // casprepared.
         int version = 0;
-        string provider = "casprepared";
+        string provider = LoadoutInterop.ProviderCasPrepared;
         bool allowOnly = false;
         var prices = new Dictionary<string, float>(StringComparer.Ordinal);
         var banned = new List<string>();
@@ -275,8 +275,8 @@ internal static class RunRules
                 case "allowOnly": allowOnly = ReadBool(prop); break;
                 case "prices": ReadPrices(prop, prices); break;
                 case "banned": ReadIds(prop, banned); break;
-                case "maxPerItem": rules.MaxPerItem = ReadInt(prop, 1, 50); break;
-                case "maxTotalItems": rules.MaxTotalItems = ReadInt(prop, 1, 200); break;
+                case "maxPerItem": rules.MaxPerItem = ReadInt(prop, 1, LoadoutCatalog.DefaultMaxPerItem); break;
+                case "maxTotalItems": rules.MaxTotalItems = ReadInt(prop, 1, LoadoutCatalog.DefaultMaxTotalItems); break;
                 default:
                     ConfigEntryBase entry;
                     // Any other property must be a known rule name; an unknown one refuses the
@@ -291,8 +291,8 @@ internal static class RunRules
         // mismatch.
         if (version != FormatVersion) throw new Exception("rules version " + version + " is not supported (expected " + FormatVersion + ")");
 
-        bool casprepared = provider == "casprepared";
-        bool starterKits = provider == "starterkits";
+        bool casprepared = provider == LoadoutInterop.ProviderCasPrepared;
+        bool starterKits = provider == LoadoutInterop.ProviderStarterKits;
         if (starterKits && !LoadoutInterop.StarterKitsInstalled)
             throw new Exception("provider 'starterkits': Starter Kits is not installed");
 
@@ -389,7 +389,7 @@ internal static class RunRules
     {
         // A non-string value becomes null and is refused along with any unknown name.
         string value = prop.Value.Type == JTokenType.String ? prop.Value.Value<string>() : null;
-        if (value != "none" && value != "casprepared" && value != "starterkits") throw Bad(prop, "none, casprepared or starterkits");
+        if (value != LoadoutInterop.ProviderNone && value != LoadoutInterop.ProviderCasPrepared && value != LoadoutInterop.ProviderStarterKits) throw Bad(prop, "none, casprepared or starterkits");
         return value;
     }
 
